@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -20,15 +21,16 @@ namespace MelroTro
     {
         public const string MinecraftVersion = "1.21.11";
         public const string DefaultServer = "play.game-server.example:25570";
-        public const string Manifest = "https://piston-meta.mojang.com/mc/game/version_manifest_v2.json";
-        public const string JavaUrl = "https://api.adoptium.net/v3/binary/latest/21/ga/windows/x64/jre/hotspot/normal/eclipse";
+        public static string Manifest = ConfigurationManager.AppSettings["Manifest"];
+        public static string JavaUrl = ConfigurationManager.AppSettings["JavaUrl"];
+        public static string AssetBase = ConfigurationManager.AppSettings["AssetBase"];
 
         public string Root, Nick;
         public int RamGb;
         public bool Verify, AutoStart = true, CloseAfter = true;
         public string Server = "play.game-server.example:25570";
         public const string AppVersion = "1.2.0";
-        public const string UpdateBase = "http://203.0.113.10:18572/launcher/";
+        public static string UpdateBase = ConfigurationManager.AppSettings["UpdateBase"];
         public Action<string, double> Report;
         public volatile bool Stop;
 
@@ -338,7 +340,7 @@ namespace MelroTro
                 var asst = Obj(a.Value);
                 string h = Str(asst, "hash");
                 string sub = h.Substring(0, 2);
-                queue.Add(new Item { Url = "https://resources.download.minecraft.net/" + sub + "/" + h, Path = Path.Combine(assets, "objects", sub, h), Sha1 = h, Size = Num(asst, "size"), Strict = false });
+                queue.Add(new Item { Url = AssetBase + sub + "/" + h, Path = Path.Combine(assets, "objects", sub, h), Sha1 = h, Size = Num(asst, "size"), Strict = false });
             }
 
             bool needJava = !File.Exists(javaw);
@@ -604,7 +606,7 @@ namespace MelroTro
             var list = new List<string[]>();
             try
             {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://203.0.113.10:18572/launcher/news.txt");
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(UpdateBase + "news.txt");
                 req.Timeout = 4000; req.ReadWriteTimeout = 4000; req.UserAgent = "MelroTroLauncher/" + AppVersion;
                 using (WebResponse resp = req.GetResponse())
                 using (StreamReader r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
@@ -627,7 +629,7 @@ namespace MelroTro
         {
             try
             {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://203.0.113.10:18572/launcher/version.txt");
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(UpdateBase + "version.txt");
                 req.Timeout = 4000; req.ReadWriteTimeout = 4000; req.UserAgent = "MelroTroLauncher/" + AppVersion;
                 using (WebResponse resp = req.GetResponse())
                 using (StreamReader r = new StreamReader(resp.GetResponseStream()))
