@@ -6,7 +6,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Web.Script.Serialization;
 
 namespace MelroTro.Stubs
@@ -22,20 +21,7 @@ namespace MelroTro.Stubs
         {
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            Thread t = new Thread(Serve);
-            t.IsBackground = true;
-            t.Start();
-        }
-
-        void Serve()
-        {
-            while (true)
-            {
-                TcpClient c;
-                try { c = listener.AcceptTcpClient(); }
-                catch { return; }
-                ThreadPool.QueueUserWorkItem(delegate { Answer(c); });
-            }
+            HttpStub.Serve(listener.AcceptTcpClient, Answer);
         }
 
         void Answer(TcpClient c)

@@ -23,20 +23,24 @@ namespace MelroTro.Stubs
             Base = "http://127.0.0.1:" + port + "/";
             listener.Prefixes.Add(Base);
             listener.Start();
-            Thread t = new Thread(Serve);
-            t.IsBackground = true;
-            t.Start();
+            Serve(listener.GetContext, Answer);
         }
 
-        void Serve()
+        // takes connections on a background thread, until the listener is closed, and answers each on the thread pool
+        internal static void Serve<T>(Func<T> accept, Action<T> answer)
         {
-            while (true)
+            Thread t = new Thread(delegate()
             {
-                HttpListenerContext c;
-                try { c = listener.GetContext(); }
-                catch { return; }
-                ThreadPool.QueueUserWorkItem(delegate { Answer(c); });
-            }
+                while (true)
+                {
+                    T c;
+                    try { c = accept(); }
+                    catch { return; }
+                    ThreadPool.QueueUserWorkItem(delegate { answer(c); });
+                }
+            });
+            t.IsBackground = true;
+            t.Start();
         }
 
         void Answer(HttpListenerContext c)

@@ -53,7 +53,8 @@ namespace MelroTro.Stubs
                 versions.Add(D("id", id, "type", "release", "url", Put(s, "v1/" + id + ".json", Json(version))["url"]));
             s.Files["mc/version_manifest_v2.json"] = Json(D("latest", D("release", Version), "versions", versions));
 
-            s.Files["java/jre.zip"] = Zip("jdk-21.0.5+11-jre/bin/javaw.exe", File.ReadAllBytes(javaw), "jdk-21.0.5+11-jre/release", Encoding.UTF8.GetBytes("JAVA_VERSION=\"21.0.5\"\n"));
+            // about the size of a real JRE, which the launcher's progress counts on
+            s.Files["java/jre.zip"] = Zip("jdk-21.0.5+11-jre/bin/javaw.exe", File.ReadAllBytes(javaw), "jdk-21.0.5+11-jre/lib/modules", Bytes("modules", 40000000));
         }
 
         public static Dictionary<string, object> D(params object[] kv)

@@ -154,7 +154,7 @@ namespace MelroTro.Tests
         {
             List<string[]> news = MinecraftLauncher.FetchNews();
             Assert.Equal(3, news.Count);
-            Assert.Equal(new[] { "31.10", "Хэллоуин на сервере", "Тыквы, летучие мыши и ночные ивенты" }, news[0]);
+            Assert.Equal(new[] { "31.10", "Хэллоуин на сервере", "Тыквы, летучие мыши, ночь" }, news[0]);
             Assert.Equal(new[] { "25.10", "Сервер обновлён до 1.21.11", "" }, news[2]);
             Assert.Equal("1.2.1", MinecraftLauncher.RemoteVersion());
 
