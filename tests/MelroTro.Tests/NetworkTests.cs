@@ -89,6 +89,8 @@ namespace MelroTro.Tests
             Assert.Contains("uuid " + MinecraftLauncher.OfflineUuid("Steve"), log);
             Assert.Contains("quickPlayMultiplayer 127.0.0.1:" + gamePort, log);
             Assert.DoesNotContain("cp missing", log);
+            // once the game has ended, the launcher holds the log no longer
+            File.Open(Path.Combine(root, "game", "launcher_last.log"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]

@@ -454,9 +454,11 @@ namespace MelroTro
             string logPath = Path.Combine(game, "launcher_last.log");
             var lw = new StreamWriter(logPath, false, new UTF8Encoding(false));
             lw.AutoFlush = true;
+            int open = 2; // stdout и stderr: лог закрывается, когда кончились оба
             DataReceivedEventHandler onData = delegate(object s, DataReceivedEventArgs e)
             {
                 if (e.Data != null) lock (lw) { try { lw.WriteLine(e.Data); } catch { } }
+                else lock (lw) { if (--open == 0) lw.Dispose(); }
             };
             pr.OutputDataReceived += onData;
             pr.ErrorDataReceived += onData;
