@@ -40,11 +40,11 @@ namespace MelroTro.Stubs
                         "description", MojangStub.D("text", Motd, "extra", new object[] { MojangStub.D("text", Extra) }));
                     byte[] json = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(status));
                     MemoryStream body = new MemoryStream();
-                    VarInt(body, 0x00);
-                    VarInt(body, json.Length);
+                    WriteVarInt(body, 0x00);
+                    WriteVarInt(body, json.Length);
                     body.Write(json, 0, json.Length);
                     MemoryStream pk = new MemoryStream();
-                    VarInt(pk, (int)body.Length);
+                    WriteVarInt(pk, (int)body.Length);
                     body.WriteTo(pk);
                     pk.WriteTo(s);
                 }
@@ -76,7 +76,7 @@ namespace MelroTro.Stubs
             throw new IOException("varint");
         }
 
-        static void VarInt(Stream s, int v)
+        static void WriteVarInt(Stream s, int v)
         {
             uint u = (uint)v;
             while ((u & ~0x7Fu) != 0)

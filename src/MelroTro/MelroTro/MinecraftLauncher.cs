@@ -260,7 +260,7 @@ namespace MelroTro
             return GlobalMemoryStatusEx(m) ? (int)(m.ullTotalPhys / (1024 * 1024)) : 8192;
         }
 
-        static string Q(string a) { return a.Length > 0 && a.IndexOfAny(new[] { ' ', '"', '\t' }) < 0 ? a : "\"" + a.Replace("\"", "\\\"") + "\""; }
+        static string Quote(string a) { return a.Length > 0 && a.IndexOfAny(new[] { ' ', '"', '\t' }) < 0 ? a : "\"" + a.Replace("\"", "\\\"") + "\""; }
 
         public Process Run(bool dry, out string commandLine)
         {
@@ -440,11 +440,11 @@ namespace MelroTro
             full.Add(Str(meta, "mainClass"));
             full.AddRange(gameArgs);
 
-            commandLine = Q(javaw) + " " + string.Join(" ", full.Select(Q).ToArray());
+            commandLine = Quote(javaw) + " " + string.Join(" ", full.Select(Quote).ToArray());
             if (dry) return null;
 
             Rep("Запускаем Minecraft " + MinecraftVersion + "…");
-            var psi = new ProcessStartInfo(javaw, string.Join(" ", full.Select(Q).ToArray()));
+            var psi = new ProcessStartInfo(javaw, string.Join(" ", full.Select(Quote).ToArray()));
             psi.WorkingDirectory = game;
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
@@ -485,7 +485,7 @@ namespace MelroTro
         }
 
         // === статус сервера (Minecraft status ping) ===
-        static void VarInt(Stream s, int v)
+        static void WriteVarInt(Stream s, int v)
         {
             uint u = (uint)v;
             while (true)
@@ -511,14 +511,14 @@ namespace MelroTro
         }
 
         // текст MOTD: поддерживает Text Component (строка, {text}, extra)
-        static void Flat(object d, StringBuilder sb)
+        static void FlattenText(object d, StringBuilder sb)
         {
             string s = d as string;
             if (s != null) { sb.Append(s); return; }
             var o = Obj(d);
             if (o == null) return;
             if (o.ContainsKey("text")) sb.Append(Str(o, "text"));
-            if (o.ContainsKey("extra")) foreach (var e in Arr(o["extra"])) Flat(e, sb);
+            if (o.ContainsKey("extra")) foreach (var e in Arr(o["extra"])) FlattenText(e, sb);
         }
 
         // Полноценный ping: онлайн + описание + ИМЕНА игроков + версия
@@ -542,15 +542,15 @@ namespace MelroTro
 
                     MemoryStream hs = new MemoryStream();
                     hs.WriteByte(0x00);
-                    VarInt(hs, 767);
+                    WriteVarInt(hs, 767);
                     byte[] hb = Encoding.UTF8.GetBytes(host);
-                    VarInt(hs, hb.Length); hs.Write(hb, 0, hb.Length);
+                    WriteVarInt(hs, hb.Length); hs.Write(hb, 0, hb.Length);
                     hs.WriteByte((byte)(port >> 8)); hs.WriteByte((byte)(port & 0xFF));
-                    VarInt(hs, 1);
+                    WriteVarInt(hs, 1);
 
                     MemoryStream pk = new MemoryStream();
-                    VarInt(pk, (int)hs.Length); hs.WriteTo(pk);
-                    VarInt(pk, 1); pk.WriteByte(0x00);
+                    WriteVarInt(pk, (int)hs.Length); hs.WriteTo(pk);
+                    WriteVarInt(pk, 1); pk.WriteByte(0x00);
                     byte[] data = pk.ToArray();
                     ns.Write(data, 0, data.Length);
                     ns.Flush();
@@ -578,7 +578,7 @@ namespace MelroTro
                     try
                     {
                         StringBuilder sb = new StringBuilder();
-                        Flat(root.ContainsKey("description") ? root["description"] : null, sb);
+                        FlattenText(root.ContainsKey("description") ? root["description"] : null, sb);
                         string motd = Regex.Replace(sb.ToString(), "§.", "").Replace("\r", "").Trim();
                         int nl = motd.IndexOf('\n');
                         if (nl >= 0) motd = motd.Substring(0, nl);
