@@ -28,7 +28,7 @@ namespace MelroTro
         public string Root, Nick;
         public int RamGb;
         public bool Verify, AutoStart = true, CloseAfter = true;
-        public string Server = "play.game-server.example:25570";
+        public string Server = DefaultServer;
         public const string AppVersion = "1.2.0";
         public static string UpdateBase = ConfigurationManager.AppSettings["UpdateBase"];
         public Action<string, double> Report;
@@ -217,7 +217,7 @@ namespace MelroTro
                 {
                     string name = Str(os, "name"), arch = Str(os, "arch");
                     if (name != null && name != "windows") applies = false;
-                    if (arch != null && arch != "x86_64" && arch != "amd64" && (arch == "x86" || arch == "arm64")) applies = false;
+                    if (arch == "x86" || arch == "arm64") applies = false;
                 }
                 var feats = Obj(r.ContainsKey("features") ? r["features"] : null);
                 if (feats != null)
@@ -569,8 +569,7 @@ namespace MelroTro
                     }
                     ms = (int)sw.ElapsedMilliseconds;
 
-                    var js = new JavaScriptSerializer() { MaxJsonLength = int.MaxValue };
-                    var root = Obj(js.DeserializeObject(Encoding.UTF8.GetString(jb)));
+                    var root = Obj(Js().DeserializeObject(Encoding.UTF8.GetString(jb)));
                     var pl = Obj(root["players"]);
                     online = (int)Num(pl, "online");
                     max = (int)Num(pl, "max");
