@@ -40,7 +40,7 @@ namespace MelroTro {
         private SolidBrush Br(Color c) { int k = c.ToArgb(); SolidBrush b; if (!brushes.TryGetValue(k, out b)) { b = new SolidBrush(c); brushes[k] = b; } return b; }
         private static Color Lerp(Color a, Color b, double t) { if (t < 0) t = 0; if (t > 1) t = 1; return Color.FromArgb((int)(a.A + (b.A - a.A) * t), (int)(a.R + (b.R - a.R) * t), (int)(a.G + (b.G - a.G) * t), (int)(a.B + (b.B - a.B) * t)); }
         private static Color Hex(string h) { return System.Drawing.ColorTranslator.FromHtml(h); }
-        private static Color A(Color c, int a) { return Color.FromArgb(a, c.R, c.G, c.B); }
+        private static Color WithAlpha(Color c, int a) { return Color.FromArgb(a, c.R, c.G, c.B); }
 
         // ---- building the static elements on start --------------------------
 
@@ -147,12 +147,12 @@ namespace MelroTro {
             //étoiles clignotantes
             foreach (Star s in stars) {
                 double a = (Math.Sin(Time * 2 + s.Phase) + 1) / 2;
-                g.FillRectangle(Br(A(Color.White, (int)(80 + 175 * a))), s.X, s.Y, 1, 1);
+                g.FillRectangle(Br(WithAlpha(Color.White, (int)(80 + 175 * a))), s.X, s.Y, 1, 1);
             }
             int mx = 236, my = 46; // moon anchored high (clear of the logo)
             
             int r;
-            for (r = 34; r > 20; r -= 4) g.FillEllipse(Br(A(Hex("#FFB45A"), 16)), mx - r, my - r, r * 2, r * 2);
+            for (r = 34; r > 20; r -= 4) g.FillEllipse(Br(WithAlpha(Hex("#FFB45A"), 16)), mx - r, my - r, r * 2, r * 2);
             g.FillEllipse(Br(Hex("#FFE3A8")), mx - 20, my - 20, 40, 40);
             g.FillEllipse(Br(Hex("#F2C97C")), mx - 9, my - 11, 9, 8);
             g.FillEllipse(Br(Hex("#F2C97C")), mx + 4, my + 3, 11, 9);
@@ -160,9 +160,9 @@ namespace MelroTro {
             
             for (int c = 0; c < 4; c++) { // 4 minces nuages horizontaux
                 double px = (Time * (3 + c) + c * 90) % (Width + 140) - 70, py = 26 + c * 17;
-                g.FillRectangle(Br(A(Hex("#1C0C2A"), 200)), (int)px, (int)py, 60 + c * 8, 6);
-                g.FillRectangle(Br(A(Hex("#1C0C2A"), 200)), (int)px + 8, (int)py - 3, 34, 4);
-                g.FillRectangle(Br(A(Hex("#7A3050"), 150)), (int)px, (int)py + 5, 60 + c * 8, 1);
+                g.FillRectangle(Br(WithAlpha(Hex("#1C0C2A"), 200)), (int)px, (int)py, 60 + c * 8, 6);
+                g.FillRectangle(Br(WithAlpha(Hex("#1C0C2A"), 200)), (int)px + 8, (int)py - 3, 34, 4);
+                g.FillRectangle(Br(WithAlpha(Hex("#7A3050"), 150)), (int)px, (int)py + 5, 60 + c * 8, 1);
             }
             
             for (int x = 0; x < Width; x += 2) { int y = (int)HillY(x, 0); g.FillRectangle(Br(Hex("#2A1033")), x, y, 2, 150 - y); }
@@ -189,12 +189,12 @@ namespace MelroTro {
           
             foreach (Ember e in embers) {
                 double a = (Math.Sin(Time * 3 + e.Phase) + 1) / 2;
-                g.FillRectangle(Br(A(Hex("#FFB347"), (int)(60 + 160 * a))), (int)e.X, (int)e.Y, 1, 1);
+                g.FillRectangle(Br(WithAlpha(Hex("#FFB347"), (int)(60 + 160 * a))), (int)e.X, (int)e.Y, 1, 1);
             }
             // mist + flash + vignette on top of everything
             int off = (int)((Time * 5) % 320);
             g.DrawImageUnscaled(fogBmp, -off, 122); g.DrawImageUnscaled(fogBmp, -off + 0, 122);
-            if (flash > 0) g.FillRectangle(Br(A(Hex("#FFE7C2"), (int)(70 * flash))), 0, 0, Width, Height);
+            if (flash > 0) g.FillRectangle(Br(WithAlpha(Hex("#FFE7C2"), (int)(70 * flash))), 0, 0, Width, Height);
             g.DrawImageUnscaled(vignette, 0, 0);
         }
 
@@ -247,7 +247,7 @@ namespace MelroTro {
             // climbs with it. Two sines out of phase read as irregular flicker.
             double f = 0.75 + 0.25 * Math.Sin(Time * 9 + ph) * Math.Sin(Time * 4.3 + ph * 2);
             int a = (int)(34 * f);
-            for (int r = 24; r >= 12; r -= 4) g.FillEllipse(Br(A(Hex("#FFB030"), a)), x + 9 - r, y + 8 - r, r * 2, r * 2);
+            for (int r = 24; r >= 12; r -= 4) g.FillEllipse(Br(WithAlpha(Hex("#FFB030"), a)), x + 9 - r, y + 8 - r, r * 2, r * 2);
             g.DrawImageUnscaled(f > 0.55 ? pumpkinLit : pumpkinDim, x, y);
         }
 
@@ -266,7 +266,7 @@ namespace MelroTro {
                 double k = 1 + c3 * Math.Pow(u, 3) + c1 * Math.Pow(u, 2);
                 double dy = -70 * (1 - k);
                 if (e >= 1) dy = Math.Sin(Time * 2.2 + letter * 0.55) * 1.2; // gentle bob once landed
-                string[] frames = L5[s[letter]];
+                string[] glyph = Glyphs[s[letter]];
                 int lx = x0 + letter * (5 * pix + gap);
                 int ly = top + (int)Math.Round(dy); //arrondi pour éviter le scintillement
 
@@ -274,13 +274,13 @@ namespace MelroTro {
                 for (int d = 4; d >= 1; d--)
 
                     for (int r = 0; r < 7; r++) for (int cc = 0; cc < 5; cc++)
-                                if (frames[r][cc] == '1') g.FillRectangle(Br(Lerp(Hex("#8A3A0C"), Hex("#3A1405"), d / 4.0)), lx + cc * pix + d, ly + r * pix + d, pix, pix);
+                                if (glyph[r][cc] == '1') g.FillRectangle(Br(Lerp(Hex("#8A3A0C"), Hex("#3A1405"), d / 4.0)), lx + cc * pix + d, ly + r * pix + d, pix, pix);
                 
                 for (int r = 0; r < 7; r++) for (int cc = 0; cc < 5; cc++)
-                            if (frames[r][cc] == '1') { g.FillRectangle(Br(Hex("#14070A")), lx + cc * pix - 1, ly + r * pix - 1, pix + 2, pix + 2); }
+                            if (glyph[r][cc] == '1') { g.FillRectangle(Br(Hex("#14070A")), lx + cc * pix - 1, ly + r * pix - 1, pix + 2, pix + 2); }
                 // core color plus bright top edge
                 for (int r = 0; r < 7; r++) for (int cc = 0; cc < 5; cc++)
-                            if (frames[r][cc] == '1') { Color c = Lerp(Hex("#FFE3A0"), Hex("#E8731A"), (r * pix) / 13.0); g.FillRectangle(Br(c), lx + cc * pix, ly + r * pix, pix, pix); if (r == 0 || frames[r - 1][cc] == '0') g.FillRectangle(Br(Hex("#FFF4D2")), lx + cc * pix, ly + r * pix, pix, 1); }
+                            if (glyph[r][cc] == '1') { Color c = Lerp(Hex("#FFE3A0"), Hex("#E8731A"), (r * pix) / 13.0); g.FillRectangle(Br(c), lx + cc * pix, ly + r * pix, pix, pix); if (r == 0 || glyph[r - 1][cc] == '0') g.FillRectangle(Br(Hex("#FFF4D2")), lx + cc * pix, ly + r * pix, pix, 1); }
             }
         }
 
@@ -311,7 +311,7 @@ namespace MelroTro {
                 g.FillRectangle(Br(Lerp(c, Color.White, 0.45)), x + i, y, bw, 2);
                 g.FillRectangle(Br(Lerp(c, Color.Black, 0.35)), x + i, y + 6, bw, 2);
             }
-            if (fill > 8) { int sweep = ((int)(Time * 60) % (fill + 30)) - 15; g.FillRectangle(Br(A(Color.White, 70)), x + Math.Max(0, sweep), y, Math.Min(10, Math.Max(0, fill - Math.Max(0, sweep))), 8); }
+            if (fill > 8) { int sweep = ((int)(Time * 60) % (fill + 30)) - 15; g.FillRectangle(Br(WithAlpha(Color.White, 70)), x + Math.Max(0, sweep), y, Math.Min(10, Math.Max(0, fill - Math.Max(0, sweep))), 8); }
             if (fill > 0) g.DrawImageUnscaled(pumpkinLit, Math.Min(x + fill - 9, x + w - 14), y - 6);
         }
 
@@ -328,7 +328,7 @@ namespace MelroTro {
         }
 
         public void Panel(Graphics g, Rectangle r) {
-            g.FillRectangle(Br(A(Hex("#0A0410"), 200)), r);
+            g.FillRectangle(Br(WithAlpha(Hex("#0A0410"), 200)), r);
             g.FillRectangle(Br(Hex("#E8731A")), r.X, r.Y, r.Width, 1);
             g.FillRectangle(Br(Hex("#E8731A")), r.X, r.Bottom - 1, r.Width, 1);
             g.FillRectangle(Br(Hex("#E8731A")), r.X, r.Y, 1, r.Height);
@@ -340,7 +340,7 @@ namespace MelroTro {
             for (int i = 0; i < 4; i++) {
                 double s = t - i * 0.18; if (s <= 0) continue;
                 double rr = s * 150; int a = (int)Math.Max(0, 200 * (1 - s / 1.6));
-                if (a > 0) g.FillEllipse(Br(A(i % 2 == 0 ? Hex("#FFB347") : Hex("#E8731A"), a / 4)), (int)(cx - rr), (int)(cy - rr), (int)(rr * 2), (int)(rr * 2));
+                if (a > 0) g.FillEllipse(Br(WithAlpha(i % 2 == 0 ? Hex("#FFB347") : Hex("#E8731A"), a / 4)), (int)(cx - rr), (int)(cy - rr), (int)(rr * 2), (int)(rr * 2));
             }
             for (int i = 0; i < 28; i++) {
                 double ang = i * 0.2244 + t * 1.6, dist = t * (60 + (i % 5) * 18);
@@ -353,7 +353,7 @@ namespace MelroTro {
         static readonly Color[] LeafCols = { Hex("#E8731A"), Hex("#C23B1A"), Hex("#F2B134"), Hex("#8A4A1A") };
         static readonly string[] BatA = { "b.......b", "bb.bbb.bb", "bbbbbbbbb", ".b.bbb.b.", "...b.b..." };
         static readonly string[] BatB = { ".........", "bb.....bb", ".bbbbbbb.", "..bbbbb..", "...b.b..." };
-        static readonly Dictionary<char, string[]> L5 = new Dictionary<char, string[]>() {
+        static readonly Dictionary<char, string[]> Glyphs = new Dictionary<char, string[]>() {
             {'T',new[]{"11111","00100","00100","00100","00100","00100","00100"}},{'R',new[]{"11110","10001","10001","11110","10100","10010","10001"}},
             {'I',new[]{"11111","00100","00100","00100","00100","00100","11111"}},{'G',new[]{"01111","10000","10000","10011","10001","10001","01110"}},
             {'E',new[]{"11111","10000","10000","11110","10000","10000","11111"}},{'N',new[]{"10001","11001","10101","10101","10011","10001","10001"}},
