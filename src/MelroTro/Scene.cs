@@ -39,7 +39,7 @@ namespace MelroTro {
 
         private SolidBrush Br(Color c) { int k = c.ToArgb(); SolidBrush b; if (!brushes.TryGetValue(k, out b)) { b = new SolidBrush(c); brushes[k] = b; } return b; }
         private static Color Lerp(Color a, Color b, double t) { if (t < 0) t = 0; if (t > 1) t = 1; return Color.FromArgb((int)(a.A + (b.A - a.A) * t), (int)(a.R + (b.R - a.R) * t), (int)(a.G + (b.G - a.G) * t), (int)(a.B + (b.B - a.B) * t)); }
-        private static Color Hex(string h) { return System.Drawing.ColorTranslator.FromHtml(h); }
+        private static Color Hex(string h) { return ColorTranslator.FromHtml(h); }
         private static Color WithAlpha(Color c, int a) { return Color.FromArgb(a, c.R, c.G, c.B); }
 
         // ---- building the static elements on start --------------------------
@@ -67,7 +67,7 @@ namespace MelroTro {
             for (int i = 0; i < ph.Length; i++) ph[i] = rr.NextDouble() * 6;
             for (int y = 0; y < 34; y++) for (int x = 0; x < 640; x++) {
                     double w = 1 - Math.Abs(y - 17) / 17.0;
-                    double u2 = (x % Width) / 320.0 * Math.PI * 2, v2 = u2 * 5 + ph[3];
+                    double u2 = (x % Width) / (double)Width * Math.PI * 2, v2 = u2 * 5 + ph[3];
                     double b2 = 0.5 + 0.3 * Math.Sin(u2 * 2 + ph[2]) + 0.2 * Math.Sin(v2);
                     int a = (int)(Math.Max(0, b2 * w) * 62);
                     fogBmp.SetPixel(x, y, Color.FromArgb(a, 205, 180, 232));
@@ -151,8 +151,7 @@ namespace MelroTro {
             }
             int mx = 236, my = 46; // moon anchored high (clear of the logo)
             
-            int r;
-            for (r = 34; r > 20; r -= 4) g.FillEllipse(Br(WithAlpha(Hex("#FFB45A"), 16)), mx - r, my - r, r * 2, r * 2);
+            for (int r = 34; r > 20; r -= 4) g.FillEllipse(Br(WithAlpha(Hex("#FFB45A"), 16)), mx - r, my - r, r * 2, r * 2);
             g.FillEllipse(Br(Hex("#FFE3A8")), mx - 20, my - 20, 40, 40);
             g.FillEllipse(Br(Hex("#F2C97C")), mx - 9, my - 11, 9, 8);
             g.FillEllipse(Br(Hex("#F2C97C")), mx + 4, my + 3, 11, 9);
@@ -192,7 +191,7 @@ namespace MelroTro {
                 g.FillRectangle(Br(WithAlpha(Hex("#FFB347"), (int)(60 + 160 * a))), (int)e.X, (int)e.Y, 1, 1);
             }
             // mist + flash + vignette on top of everything
-            int off = (int)((Time * 5) % 320);
+            int off = (int)((Time * 5) % Width);
             g.DrawImageUnscaled(fogBmp, -off, 122); g.DrawImageUnscaled(fogBmp, -off + 0, 122);
             if (flash > 0) g.FillRectangle(Br(WithAlpha(Hex("#FFE7C2"), (int)(70 * flash))), 0, 0, Width, Height);
             g.DrawImageUnscaled(vignette, 0, 0);
@@ -202,7 +201,7 @@ namespace MelroTro {
             Color sil = Hex("#0F0616");
             g.FillRectangle(Br(sil), x - 24, gy - 28, 46, 30);            // mur
             // toit
-            for (int i = 0; i < 18; i += 2) g.FillRectangle(Br(sil), x - 28 + i, gy - 28 - 3 - i / 2, 54 - (i) * 2, 2);
+            for (int i = 0; i < 18; i += 2) g.FillRectangle(Br(sil), x - 28 + i, gy - 28 - 3 - i / 2, 54 - i * 2, 2);
             for (int i = 0; i < 9; i++) g.FillRectangle(Br(sil), x - 28 + i * 3, gy - 30 - i * 2, 56 - i * 6, 2);
             g.FillRectangle(Br(sil), x + 24, gy - 46, 12, 48);            // corps
             for (int i = 0; i < 6; i++) g.FillRectangle(Br(sil), x + 22 + i * 2, gy - 48 - i * 2, 16 - i * 4, 2);
